@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.FSharp.Core;
+
+using System.Xml.Serialization;
+namespace ComicsDisplay
+{
+    [CompilationMapping(SourceConstructFlags.ObjectType)]
+    [Serializable()]
+    public class BookmarkEntry
+    {
+        /// <summary>
+        /// Parameterless constructor needed for XML deserialization.
+        /// </summary>
+        public BookmarkEntry()
+        {
+            this.Name = null;
+            this.Value = 0;
+        }
+        public string Name;
+        public int Value;
+    }
+    [CompilationMapping(SourceConstructFlags.ObjectType)]
+    [Serializable()]
+    public class Bookmarks
+    {
+        internal Dictionary<string, int> bf;
+        public Bookmarks()
+        {
+            Dictionary<string, int> matchValue = new Dictionary<string, int>();
+            this.bf = matchValue;
+        }
+
+        [CompilationMapping(SourceConstructFlags.Field, 0)]
+        [XmlIgnore]
+        public Dictionary<string, int> comics
+        {
+            get
+            {
+                return this.bf;
+            }
+        }
+
+        [XmlArray("BookmarksCollection")]
+        public BookmarkEntry[] Entries
+        {
+            get
+            {
+                List<BookmarkEntry> entries = new List<BookmarkEntry>();
+
+                // Each title becomes one entry holding its page; a new array is built on every
+                // read, so changing it does not touch the table.
+                using (var enumerator = (this.bf).GetEnumerator())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        KeyValuePair<string, int> comicName = enumerator.Current;
+                        entries.Add(new BookmarkEntry { Name = comicName.Key, Value = comicName.Value });
+                    }
+                }
+                return entries.ToArray();
+            }
+            set
+            {
+                int i;
+                for (i = 0; i < (value).Length; ++i)
+                {
+                    BookmarkEntry entry = value[i];
+                    // Adds to the existing table rather than replacing it, so a duplicate title,
+                    // or one already present, throws ArgumentException, and a null Name throws
+                    // ArgumentNullException. A null array throws on reading its Length.
+                    this.bf.Add(entry.Name, entry.Value);
+
+                }
+                
+            }
+        }
+    }
+}
