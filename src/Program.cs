@@ -11,9 +11,9 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.FSharp.Core;
-using SharpCompress.Archive;
-using SharpCompress.Archive.Rar;
-using SharpCompress.Archive.Zip;
+using SharpCompress.Archives;
+using SharpCompress.Archives.Rar;
+using SharpCompress.Archives.Zip;
 
 namespace ComicsDisplay {
     public static partial class Program {
@@ -45,7 +45,7 @@ namespace ComicsDisplay {
                 }
                 // Ordinal sort gives page order by byte-wise name, so "10.jpg" sorts before
                 // "2.jpg"; names must be zero-padded for correct order.
-                items = af.Entries.Where(v => isImage(v.FilePath)).OrderBy(v => v.FilePath, StringComparer.Ordinal).ToArray();
+                items = af.Entries.Where(v => isImage(v.Key)).OrderBy(v => v.Key, StringComparer.Ordinal).ToArray();
                 count = items.Length;
 
                 cache = new WeakReference[count];
@@ -56,7 +56,7 @@ namespace ComicsDisplay {
 
             public IEnumerable<string> PageNames() {
                 foreach (var i in items) {
-                    yield return i.FilePath;
+                    yield return i.Key;
                 }
             }
 
