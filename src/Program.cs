@@ -64,6 +64,11 @@ namespace ComicsDisplay {
                 get { return count; }
             }
 
+            // Write the uncompressed bytes of the nth page into the buffer.
+            internal void read(Stream buffer, int idx) {
+                items[idx].WriteTo(buffer);
+            }
+
             // Get the nth picture in the book.
             public BitmapImage Item(int item) {
                 return getPage(item);
