@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.FSharp.Core;
 
@@ -74,6 +75,23 @@ namespace ComicsDisplay
 
                 }
                 
+            }
+        }
+
+        // Writes these bookmarks as XML to the file, replacing what was there.
+        public void Save(string path)
+        {
+            using (var stream = File.Create(path))
+            {
+                new XmlSerializer(typeof(Bookmarks)).Serialize(stream, this);
+            }
+        }
+
+        public static Bookmarks Load(string path)
+        {
+            using (var stream = File.OpenRead(path))
+            {
+                return (Bookmarks)new XmlSerializer(typeof(Bookmarks)).Deserialize(stream);
             }
         }
     }
