@@ -77,23 +77,24 @@ namespace ComicsDisplay {
             internal BitmapImage getPage(int idx) {
                 // A collected or never-loaded entry is decoded again from the archive, so a page
                 // may be read many times over a session.
-                if (!cache[idx].IsAlive) {
+                var bi = cache[idx].Target as BitmapImage;
+                if (bi == null) {
                     var buffer = new MemoryStream();
                     pageReader(this, buffer).Invoke(idx);
                     // The buffer must be rewound before decoding, otherwise BitmapImage reads from
                     // the end and gets no data.
                     buffer.Seek(0L, SeekOrigin.Begin);
 
-                    var bi = new BitmapImage();
+                    bi = new BitmapImage();
                     bi.BeginInit();
                     bi.StreamSource = buffer;
                     bi.EndInit();
 
                     cache[idx].Target = bi;
                 }
-                // The bitmap stays reachable through the local only until this return, so the
-                // caller receives a live image even if the weak reference is cleared right after.
-                return cache[idx].Target as BitmapImage;
+                // The bitmap is held by the local, so the caller receives a live image even if the
+                // weak reference is cleared meanwhile.
+                return bi;
             }
         }
 
