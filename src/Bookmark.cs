@@ -26,11 +26,10 @@ namespace ComicsDisplay
     [Serializable()]
     public class Bookmarks
     {
-        internal Dictionary<string, int> bf;
+        internal Dictionary<string, int> pages;
         public Bookmarks()
         {
-            Dictionary<string, int> matchValue = new Dictionary<string, int>();
-            this.bf = matchValue;
+            this.pages = new Dictionary<string, int>();
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 0)]
@@ -39,7 +38,7 @@ namespace ComicsDisplay
         {
             get
             {
-                return this.bf;
+                return this.pages;
             }
         }
 
@@ -52,12 +51,12 @@ namespace ComicsDisplay
 
                 // Each title becomes one entry holding its page; a new array is built on every
                 // read, so changing it does not touch the table.
-                using (var enumerator = (this.bf).GetEnumerator())
+                using (var enumerator = this.pages.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
-                        KeyValuePair<string, int> comicName = enumerator.Current;
-                        entries.Add(new BookmarkEntry { Name = comicName.Key, Value = comicName.Value });
+                        KeyValuePair<string, int> bookmark = enumerator.Current;
+                        entries.Add(new BookmarkEntry { Name = bookmark.Key, Value = bookmark.Value });
                     }
                 }
                 return entries.ToArray();
@@ -65,13 +64,13 @@ namespace ComicsDisplay
             set
             {
                 int i;
-                for (i = 0; i < (value).Length; ++i)
+                for (i = 0; i < value.Length; ++i)
                 {
                     BookmarkEntry entry = value[i];
                     // Adds to the existing table rather than replacing it, so a duplicate title,
                     // or one already present, throws ArgumentException, and a null Name throws
                     // ArgumentNullException. A null array throws on reading its Length.
-                    this.bf.Add(entry.Name, entry.Value);
+                    this.pages.Add(entry.Name, entry.Value);
 
                 }
                 

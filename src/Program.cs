@@ -344,8 +344,8 @@ namespace ComicsDisplay {
 
                 // Bookmarks are keyed by the exact path string passed on the command line, so the
                 // same book opened by another path starts at page 0.
-                if (bookmarks.bf.ContainsKey(args[0])) {
-                    current.contents = bookmarks.bf[args[0]];
+                if (bookmarks.pages.ContainsKey(args[0])) {
+                    current.contents = bookmarks.pages[args[0]];
                 }
 
                 // Move runs on Loaded because progress width depends on the window's ActualWidth,
@@ -355,7 +355,7 @@ namespace ComicsDisplay {
 
             w.Closed += (sender, _arg4) => {
                 // Saved on close only, so a crash loses the position since opening.
-                bookmarks.bf[args[0]] = current.contents;
+                bookmarks.pages[args[0]] = current.contents;
                 bookmarks.Save(data);
             };
             
