@@ -281,11 +281,10 @@ namespace ComicsDisplay {
             if (!File.Exists(data)) {
                 var dataFileInfo = new FileInfo(data); 
                 if (!Directory.Exists(dataFileInfo.DirectoryName)) {
-                    var output = Directory.CreateDirectory(dataFileInfo.DirectoryName);
+                    Directory.CreateDirectory(dataFileInfo.DirectoryName);
                 }
-                var backup = new Bookmarks();
-                backup.Save(data);
-                bookmarks = backup;
+                bookmarks = new Bookmarks();
+                bookmarks.Save(data);
             } else {
                 bookmarks = Bookmarks.Load(data);
             }
@@ -312,7 +311,7 @@ namespace ComicsDisplay {
             // Zoom on images.
             var img = imgs[4];
             var scale = (ScaleTransform)img.LayoutTransform;
-            img.Stretch = System.Windows.Media.Stretch.UniformToFill;
+            img.Stretch = Stretch.UniformToFill;
             img.StretchDirection = StretchDirection.DownOnly;
             display.MouseWheel += (sender, evt) => {
                 // Each wheel notch scales by 2% in the notch direction regardless of its size,
@@ -326,7 +325,7 @@ namespace ComicsDisplay {
             };
 
             var progress = (Rectangle)w.FindName("Progress");
-            img.LayoutUpdated += (sender, _arg2) => {
+            img.LayoutUpdated += (sender, evt) => {
                 // After every layout pass, shift the panel horizontally so the centre image's
                 // midpoint lands at the window's midpoint; the correction is relative to the
                 // current offset, so it converges to zero once centred.
@@ -339,7 +338,7 @@ namespace ComicsDisplay {
                 tf.X = tf.X + ((w.ActualWidth - (p2.X - p1.X))/2 - p1.X);
             };
 
-            w.Loaded += (sender, _arg3) => {
+            w.Loaded += (sender, evt) => {
                 w.Topmost = true;
 
                 // Bookmarks are keyed by the exact path string passed on the command line, so the
@@ -353,7 +352,7 @@ namespace ComicsDisplay {
                 move(book, current, w, imgs, progress, MoveDir.NewAbs(current.contents));
             };
 
-            w.Closed += (sender, _arg4) => {
+            w.Closed += (sender, evt) => {
                 // Saved on close only, so a crash loses the position since opening.
                 bookmarks.pages[args[0]] = current.contents;
                 bookmarks.Save(data);
